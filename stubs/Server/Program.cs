@@ -9,7 +9,9 @@ using System.Text.Json;
 const string szKey = "NFCClock-Clocking-Key-2024-v1.00";
 const string szIV = "NFCClock-IV-0001";
 
-WebApplication app = WebApplication.CreateBuilder(args).Build();
+WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+WebApplication app = builder.Build();
 string szClockings = app.Configuration["Clockings"] ?? "clockings.txt";
 Dictionary<string, Dictionary<string, string>> settings = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(
     File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "settings.json")));
