@@ -119,7 +119,7 @@ public class Phone
         StringBuilder sb = new StringBuilder("== " + top.GetType().Name + " ==\n");
         foreach (Element element in Elements(top))
         {
-            if (string.IsNullOrEmpty(element.StyleId) || element.StyleId == element.GetType().FullName)
+            if (string.IsNullOrEmpty(element.StyleId))
                 continue;
             if (element is Image image)
                 sb.Append(image.StyleId + ": " + (image.IsVisible ? "shown" : "hidden") + "\n");

@@ -8,12 +8,12 @@ namespace NFCClock.Tests;
 [Collection("server")]
 public class ClockingTests(ServerFixture server)
 {
-    Phone Start(string szFrontBack = "")
+    Phone Start(string szFrontBack = "", string szFailData = "")
     {
         return TestPhone.Start(new Dictionary<string, string>
         {
             ["Server"] = server.m_szUrl, ["ID"] = "1001", ["Colour"] = "#B97A57", ["FrontBack"] = szFrontBack, ["UnitID"] = "GATE-01",
-            ["Unit"] = "7", ["Unique"] = "old-unique"
+            ["Unit"] = "7", ["Unique"] = "old-unique", ["FailData"] = szFailData
         });
     }
 
@@ -78,9 +78,7 @@ public class ClockingTests(ServerFixture server)
     [Fact]
     public void AFailedSendIsStoredAndDeliveredByTheNextGoodOne()
     {
-        Phone phone = Start();
-        App.fds.Add(new FailData { error = "earlier", func = "MultiQRAndLocate?wandtime=broken" });
-        App.mp.SaveFailData();
+        Phone phone = Start(szFailData: "[{\"error\":\"earlier\",\"func\":\"MultiQRAndLocate?wandtime=broken\"}]");
         App.mp.m_szServer = "http://127.0.0.1:1/";
         phone.Run("gps 51.5 -0.12 mock");
 
@@ -101,6 +99,17 @@ public class ClockingTests(ServerFixture server)
         TestPhone.WaitFor(() => App.fds.Count == 1);
         Assert.Equal("earlier", App.fds[0].error);
         Assert.DoesNotContain(App.Encrypt("DOOR-8"), Preferences.Default.Get("FailData", ""));
+    }
+
+    [Fact]
+    public void AFailedSendIsTriedOnceMoreWithTheRetryQuery()
+    {
+        Start();
+        string szReply = null;
+
+        App.mp.CallServerFunctionRetry("NoSuchFunction", false, sz => { szReply = sz; return true; }, fd => true, true, "Settings?id=" + App.Encrypt("1001")).Wait();
+
+        Assert.StartsWith("OK", szReply);
     }
 
     [Fact]
