@@ -10,7 +10,6 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Storage;
-using CommunityToolkit.Maui.Views;
 using NFCClock;
 using Plugin.NFC;
 
