@@ -63,8 +63,7 @@ public partial class WaitPopup : CommunityToolkit.Maui.Views.Popup
         try
         {
             Location location = await Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.High, TimeSpan.FromSeconds(10)));
-            // A null location sends nothing and shows no message. Only a thrown exception reaches
-            // the fallback below.
+            // A null location (no fix) goes to the fallback below, as a thrown exception does.
             if (location != null)
             {
                 // Positions from a mock provider are still sent, but rotaid becomes "10" on the
@@ -118,11 +117,13 @@ public partial class WaitPopup : CommunityToolkit.Maui.Views.Popup
                     szRetryFunc);
 
             }
+            else
+                throw new InvalidOperationException("No location fix");
 		}
 		catch
 		{
-            // When the location lookup throws (timeout, permission, disabled), the clocking is
-            // still sent, with a single space in place of latitude, longitude and geotime.
+            // When the location lookup throws (timeout, permission, disabled) or gives no fix, the
+            // clocking is still sent, with a single space in place of latitude, longitude and geotime.
             DateTime ts = DateTime.Now;
             string szMessage = "Tag ID: " + message;
             szMessage += "\r\nTime: " + ts.ToString("dd/MM/yy HH:mm") + "\r\n";

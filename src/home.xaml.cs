@@ -183,7 +183,7 @@ public partial class home : ContentPage
         {
             var request = new GeolocationRequest(GeolocationAccuracy.High, TimeSpan.FromSeconds(10));
             var location = await Geolocation.GetLocationAsync(request);
-            // A null location sends nothing and leaves the message as it was.
+            // A null location (no fix) goes to the fallback below, as a thrown exception does.
             if (location != null)
             {
                 // A mocked position sends rotaid "10" on the normal path and "11" on the failure
@@ -225,6 +225,8 @@ public partial class home : ContentPage
 
                 App.mp.CallServerFunctionRetry(szPations, false, HandleClock, HandleClockFail, true, szFailPations);
             }
+            else
+                throw new InvalidOperationException("No location fix");
         }
         catch
         {

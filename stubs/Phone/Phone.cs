@@ -50,11 +50,13 @@ public class FilePreferences(string szPath) : IPreferences
 
 public class PhoneGeolocation : IGeolocation
 {
-    // Null while location is off.
+    // Null while location is off or has no fix.
     public Location m_fix;
+    // Set while location is on but has no fix: the lookup gives null.
+    public bool m_bNoFix;
 
     public bool IsListeningForeground => false;
-    public bool IsEnabled => m_fix != null;
+    public bool IsEnabled => m_fix != null || m_bNoFix;
     public event EventHandler<GeolocationLocationChangedEventArgs> LocationChanged { add { } remove { } }
     public event EventHandler<GeolocationListeningFailedEventArgs> ListeningFailed { add { } remove { } }
 
@@ -62,6 +64,8 @@ public class PhoneGeolocation : IGeolocation
 
     public Task<Location> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken)
     {
+        if (m_bNoFix)
+            return Task.FromResult<Location>(null);
         if (m_fix == null)
             return Task.FromException<Location>(new FeatureNotEnabledException("Location is off"));
         // A phone gives the fix's time in UTC.
@@ -153,13 +157,14 @@ public class Phone
                 CrossNFC.Current.IsEnabled = words[1] == "on";
                 break;
             case "gps":
-                m_gps.m_fix = words[1] == "off" ? null : new Location(double.Parse(words[1], CultureInfo.InvariantCulture),
+                m_gps.m_bNoFix = words[1] == "none";
+                m_gps.m_fix = words[1] == "off" || m_gps.m_bNoFix ? null : new Location(double.Parse(words[1], CultureInfo.InvariantCulture),
                     double.Parse(words[2].Split(' ')[0], CultureInfo.InvariantCulture)) { IsFromMockProvider = words[2].EndsWith(" mock") };
                 break;
             case "":
                 break;
             default:
-                throw new ArgumentException("Commands: type NAME TEXT, tap NAME, tag [TEXT], nfc on|off, gps LAT LON [mock], gps off, quit");
+                throw new ArgumentException("Commands: type NAME TEXT, tap NAME, tag [TEXT], nfc on|off, gps LAT LON [mock], gps off|none, quit");
         }
     }
 

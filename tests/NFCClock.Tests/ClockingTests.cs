@@ -58,7 +58,7 @@ public class ClockingTests(ServerFixture server)
     }
 
     [Fact]
-    public void AMockFixIsMarkedAndNoFixSendsBlanks()
+    public void AMockFixIsMarkedAndAFailedOrEmptyLookupSendsBlanks()
     {
         Phone phone = Start();
 
@@ -73,6 +73,11 @@ public class ClockingTests(ServerFixture server)
         Assert.Equal(" ", clocking["latitude"]);
         Assert.Equal(" ", clocking["geotime"]);
         Assert.Equal("", clocking["rotaid"]);
+
+        phone.Run("gps none");
+        clocking = Clock(phone, "DOOR-8");
+        Assert.Equal(" ", clocking["latitude"]);
+        Assert.StartsWith("Tag ID: DOOR-8", home.ip.FindByName<Label>("lblMessage").Text);
     }
 
     [Fact]
