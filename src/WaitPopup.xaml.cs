@@ -34,6 +34,8 @@ public partial class WaitPopup : CommunityToolkit.Maui.Views.Popup
         {
             singleread = false;
             await ClockingAsync(tagInfo.Records[0].Message);
+            CrossNFC.Current.OnMessageReceived -= Current_OnMessageReceived;
+            CrossNFC.Current.StopListening();
             Close();
         }
     }
@@ -192,6 +194,8 @@ public partial class WaitPopup : CommunityToolkit.Maui.Views.Popup
     private void btnCancel_Clicked(object sender, EventArgs e)
     {
         singleread = false;
+        CrossNFC.Current.OnMessageReceived -= Current_OnMessageReceived;
+        CrossNFC.Current.StopListening();
         Close();
     }
 }

@@ -33,6 +33,11 @@ public class NFCReader
         m_bListening = true;
     }
 
+    public void StopListening()
+    {
+        m_bListening = false;
+    }
+
     public void Present(ITagInfo tagInfo)
     {
         if (m_bListening && IsEnabled)
