@@ -181,8 +181,7 @@ public partial class home : ContentPage
         }
         try
         {
-            var request = new GeolocationRequest(GeolocationAccuracy.High, TimeSpan.FromSeconds(10));
-            var location = await Geolocation.GetLocationAsync(request);
+            var location = await Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.High, TimeSpan.FromSeconds(10)));
             // A null location (no fix) goes to the fallback below, as a thrown exception does.
             if (location != null)
             {
@@ -201,7 +200,7 @@ public partial class home : ContentPage
                 szMessage += "\r\nTime: " + current.ToString("dd/MM/yy HH:mm");
                 szMessage += "\r\nLatitude: " + location.Latitude.ToString() + ", Longitude: " + location.Longitude.ToString() + "\r\n";
                 SetMessage(szMessage);
-                string szPations = "MultiQRAndLocate?wandtime=" + App.Encrypt(current.ToString("yyyy-MM-dd HH:mm:ss")) +
+                string szFunc = "MultiQRAndLocate?wandtime=" + App.Encrypt(current.ToString("yyyy-MM-dd HH:mm:ss")) +
                 "&wandID=" + App.Encrypt(szTag) +
                 "&buttonID=" + App.Encrypt(szUnit) +
                 "&direction=" + App.Encrypt(m_dirn) +
@@ -209,11 +208,11 @@ public partial class home : ContentPage
                 "&longitude=" + App.Encrypt(location.Longitude.ToString()) +
                 "&geotime=" + App.Encrypt(geotime.ToString("yyyy-MM-dd HH:mm:ss")) +
                 "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
-                "&rotaid=" + App.Encrypt(rotaid); ;
+                "&rotaid=" + App.Encrypt(rotaid);
 
                 // Identical to the query above except for rotaid. It is handed over for use if the
                 // send fails.
-                string szFailPations = "MultiQRAndLocate?wandtime=" + App.Encrypt(current.ToString("yyyy-MM-dd HH:mm:ss")) +
+                string szRetryFunc = "MultiQRAndLocate?wandtime=" + App.Encrypt(current.ToString("yyyy-MM-dd HH:mm:ss")) +
                 "&wandID=" + App.Encrypt(szTag) +
                 "&buttonID=" + App.Encrypt(szUnit) +
                 "&direction=" + App.Encrypt(m_dirn) +
@@ -221,9 +220,9 @@ public partial class home : ContentPage
                 "&longitude=" + App.Encrypt(location.Longitude.ToString()) +
                 "&geotime=" + App.Encrypt(geotime.ToString("yyyy-MM-dd HH:mm:ss")) +
                 "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
-                "&rotaid=" + App.Encrypt(rotaidfail); ;
+                "&rotaid=" + App.Encrypt(rotaidfail);
 
-                App.mp.CallServerFunctionRetry(szPations, false, HandleClock, HandleClockFail, true, szFailPations);
+                App.mp.CallServerFunctionRetry(szFunc, false, HandleClock, HandleClockFail, true, szRetryFunc);
             }
             else
                 throw new InvalidOperationException("No location fix");
@@ -234,7 +233,7 @@ public partial class home : ContentPage
             string szMessage = "Tag ID: " + message;
             szMessage += "\r\nTime: " + current.ToString("dd/MM/yy HH:mm") + "\r\n";
             SetMessage(szMessage);
-            string szPations = "MultiQRAndLocate?wandtime=" + App.Encrypt(current.ToString("yyyy-MM-dd HH:mm:ss")) +
+            string szFunc = "MultiQRAndLocate?wandtime=" + App.Encrypt(current.ToString("yyyy-MM-dd HH:mm:ss")) +
             "&wandID=" + App.Encrypt(szTag) +
             "&buttonID=" + App.Encrypt(szUnit) +
             "&direction=" + App.Encrypt(m_dirn) +
@@ -242,9 +241,9 @@ public partial class home : ContentPage
             "&longitude=" + App.Encrypt(" ") +
             "&geotime=" + App.Encrypt(" ") +
             "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
-            "&rotaid=" + App.Encrypt(rotaid); ;
+            "&rotaid=" + App.Encrypt(rotaid);
 
-            string szFailPations = "MultiQRAndLocate?wandtime=" + App.Encrypt(current.ToString("yyyy-MM-dd HH:mm:ss")) +
+            string szRetryFunc = "MultiQRAndLocate?wandtime=" + App.Encrypt(current.ToString("yyyy-MM-dd HH:mm:ss")) +
             "&wandID=" + App.Encrypt(szTag) +
             "&buttonID=" + App.Encrypt(szUnit) +
             "&direction=" + App.Encrypt(m_dirn) +
@@ -252,9 +251,9 @@ public partial class home : ContentPage
             "&longitude=" + App.Encrypt(" ") +
             "&geotime=" + App.Encrypt(" ") +
             "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
-            "&rotaid=" + App.Encrypt(rotaidfail); ;
+            "&rotaid=" + App.Encrypt(rotaidfail);
 
-            App.mp.CallServerFunctionRetry(szPations, false, HandleClock, HandleClockFail, true, szFailPations);
+            App.mp.CallServerFunctionRetry(szFunc, false, HandleClock, HandleClockFail, true, szRetryFunc);
         }
     }
     public bool HandleClock(string szIn)
