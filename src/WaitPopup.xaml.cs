@@ -79,7 +79,7 @@ public partial class WaitPopup : CommunityToolkit.Maui.Views.Popup
                 // The geotime field carries the fix's own timestamp in local time, while wandtime
                 // carries the moment of the scan. An older cached fix therefore shows up as a gap
                 // between the two.
-                DateTime tsn = location.Timestamp.DateTime.ToLocalTime();
+                DateTime geotime = location.Timestamp.DateTime.ToLocalTime();
                 DateTime ts = DateTime.Now;
 
                 string szMessage = "Tag ID: " + message;
@@ -94,7 +94,7 @@ public partial class WaitPopup : CommunityToolkit.Maui.Views.Popup
                        "&direction=" + App.Encrypt(m_hm.m_dirn) +
                        "&latitude=" + App.Encrypt(location.Latitude.ToString()) +
                        "&longitude=" + App.Encrypt(location.Longitude.ToString()) +
-                       "&geotime=" + App.Encrypt(tsn.ToString("yyyy-MM-dd HH:mm:ss")) +
+                       "&geotime=" + App.Encrypt(geotime.ToString("yyyy-MM-dd HH:mm:ss")) +
                        "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                        "&rotaid=" + App.Encrypt(rotaid);
 
@@ -107,14 +107,14 @@ public partial class WaitPopup : CommunityToolkit.Maui.Views.Popup
                        "&direction=" + App.Encrypt(m_hm.m_dirn) +
                        "&latitude=" + App.Encrypt(location.Latitude.ToString()) +
                        "&longitude=" + App.Encrypt(location.Longitude.ToString()) +
-                       "&geotime=" + App.Encrypt(tsn.ToString("yyyy-MM-dd HH:mm:ss")) +
+                       "&geotime=" + App.Encrypt(geotime.ToString("yyyy-MM-dd HH:mm:ss")) +
                        "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                        "&rotaid=" + App.Encrypt(rotaidfail);
 
 
                 App.mp.CallServerFunctionRetry(szFunc, false,
-                    new Func<string, bool>(HandleClock),
-                    new Func<FailData, bool>(HandleClockFail),
+                    HandleClock,
+                    HandleClockFail,
                     true,
                     szRetryFunc);
 
@@ -154,8 +154,8 @@ public partial class WaitPopup : CommunityToolkit.Maui.Views.Popup
                        "&rotaid=" + App.Encrypt(rotaidfail);
 
             App.mp.CallServerFunctionRetry(szFunc, false,
-                new Func<string, bool>(HandleClock),
-                new Func<FailData, bool>(HandleClockFail),
+                HandleClock,
+                HandleClockFail,
                 true,
                 szRetryFunc);
         }
